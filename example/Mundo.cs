@@ -218,6 +218,7 @@ public class Mundo
         GameObject boia = GameObject.Find("BoiaMonstros");
         GameObject linha = GameObject.Find("LinhaMonstros");
         GameObject pulo = GameObject.Find("PuloMonstros");
+        System.Console.WriteLine("Jogador: " + jogador.transform.position + " olhando " + camera.transform.forward);
         System.Console.WriteLine("Boia: " + (boia == null ? "nenhuma" : boia.transform.position.ToString()));
         LineRenderer pontos = linha == null ? null : linha.GetComponent<LineRenderer>();
         System.Console.WriteLine("Linha: " + (pontos == null ? "nenhuma" : pontos.GetPosition(0) + " ate " + pontos.GetPosition(pontos.positionCount - 1)));

@@ -500,6 +500,8 @@ namespace MonstrosDoRio
             }
 
             jogador.RaiseSkill(Skills.SkillType.Fishing, 1.15f);
+            // The line is in, so the bobber, line and jumping fish go and the rod straightens.
+            LimparCena();
             textoAviso = "Voce pescou: " + ganhos + ".";
             Avisar(textoAviso, true);
             fase = Fase.Aviso;
