@@ -38,6 +38,15 @@ public class Testes : IDisposable
         return mundo;
     }
 
+    private static void Arremessar(Mundo mundo, int vezes)
+    {
+        for (int i = 0; i < vezes; i++)
+        {
+            mundo.Executar("click");
+            mundo.Executar("esc");
+        }
+    }
+
     private static void AteMorder(Mundo mundo)
     {
         for (int i = 0; i < 300 && !mundo.Tela().Contains("!"); i++) mundo.Quadro(false);
@@ -167,22 +176,14 @@ public class Testes : IDisposable
         Mundo mundo = new Mundo(5);
         mundo.Executar("stamina 100000");
         mundo.Executar("equip");
-        for (int i = 0; i < 300; i++)
-        {
-            mundo.Executar("click");
-            mundo.Executar("esc");
-        }
+        Arremessar(mundo, 300);
         int oceano = Vezes("Arremessou Serpente marinha");
 
         // Four units back from the shore, the cast reaches only shallow water.
         mundo.Executar("turn 180");
         mundo.Executar("walk 1");
         mundo.Executar("turn 180");
-        for (int i = 0; i < 300; i++)
-        {
-            mundo.Executar("click");
-            mundo.Executar("esc");
-        }
+        Arremessar(mundo, 300);
         int raso = Vezes("Arremessou Serpente marinha") - oceano;
 
         // Expected: 21.6% in the ocean, 10.6% inland.
@@ -199,11 +200,7 @@ public class Testes : IDisposable
         mundo.db.CopyOtherDB(mundo.menu);
         mundo.Executar("stamina 100000");
         mundo.Executar("equip");
-        for (int i = 0; i < 300; i++)
-        {
-            mundo.Executar("click");
-            mundo.Executar("esc");
-        }
+        Arremessar(mundo, 300);
 
         // The serpent's band goes to chitin: 30.4% instead of 8.8%.
         Assert.Equal(0, Vezes("Arremessou Serpente marinha"));
