@@ -18,7 +18,6 @@ public class Mundo
     public readonly ObjectDB menu, db;
     public readonly CraftingStation bancada;
     public readonly Player jogador;
-    public readonly Plugin plugin;
     private readonly GameObject gerente, camera, mao;
     private GameObject vara;
 
@@ -84,7 +83,7 @@ public class Mundo
         camera.AddComponent<GameCamera>();
 
         gerente = new GameObject("BepInEx_Manager");
-        plugin = gerente.AddComponent<Plugin>();
+        gerente.AddComponent<Plugin>();
     }
 
     private static bool NoPiche(Vector3 p)

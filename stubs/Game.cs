@@ -190,7 +190,8 @@ public class Player : Humanoid
 
     public void RaiseSkill(Skills.SkillType skill, float value)
     {
-        m_skills[skill] = GetSkillFactor(skill) * 100f + value;
+        m_skills.TryGetValue(skill, out float level);
+        m_skills[skill] = level + value;
     }
 
     // The level over 100.
