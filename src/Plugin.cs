@@ -579,7 +579,7 @@ namespace MonstrosDoRio
 
         private void PularPeixe()
         {
-            if (peixePulo != null) UnityEngine.Object.Destroy(peixePulo);
+            if (peixePulo != null) Apagar(peixePulo);
             peixePulo = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             peixePulo.name = "PuloMonstros";
             peixePulo.transform.localScale = new Vector3(0.16f, 0.34f, 0.16f);
@@ -694,12 +694,21 @@ namespace MonstrosDoRio
             ossoVara = null;
             pontaVara = null;
 
-            if (boiaVisivel != null) UnityEngine.Object.Destroy(boiaVisivel);
+            if (boiaVisivel != null) Apagar(boiaVisivel);
             boiaVisivel = null;
-            if (peixePulo != null) UnityEngine.Object.Destroy(peixePulo);
+            if (peixePulo != null) Apagar(peixePulo);
             peixePulo = null;
-            if (linha != null) UnityEngine.Object.Destroy(linha.gameObject);
+            if (linha != null) Apagar(linha.gameObject);
             linha = null;
+        }
+
+        private static void Apagar(GameObject objeto)
+        {
+            // The material that the renderer instanced outlives its object, so it goes first or
+            // one piles up every cast.
+            Renderer render = objeto.GetComponent<Renderer>();
+            if (render != null) UnityEngine.Object.Destroy(render.material);
+            UnityEngine.Object.Destroy(objeto);
         }
 
         // Pra onde a mira olha ATE achar um corpo d'agua.
