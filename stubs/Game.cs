@@ -73,7 +73,7 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public int m_stack = 1;
 
-        public enum ItemType { None, Material, Consumable, Tool, Trophy, Fish }
+        public enum ItemType { None, Material, Tool, Trophy, Fish }
 
         public class SharedData
         {
