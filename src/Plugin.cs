@@ -395,19 +395,19 @@ namespace MonstrosDoRio
         private void AtualizarBarra(Player jogador, float dt, bool segura)
         {
             // Contas medidas a 60 quadros por segundo
-            float falar = dt * 60f;
-            if (falar > 3f) falar = 3f;
+            float quadros = dt * 60f;
+            if (quadros > 3f) quadros = 3f;
 
             // A barra sobe com botao e cai sem
             float aceleracao = segura ? 0.36f : 0f;
             // Holding gives a net +0.24 per 60 fps frame and releasing gives -0.12. Speed is
             // capped at 8 units per frame, which is 480 units/s at 60 fps.
-            velBarra += (aceleracao - 0.12f) * falar;
+            velBarra += (aceleracao - 0.12f) * quadros;
 
             if (velBarra > 8f) velBarra = 8f;
             if (velBarra < -8f) velBarra = -8f;
 
-            barraY += velBarra * falar;
+            barraY += velBarra * quadros;
             // Hitting either end bounces the bar back with two thirds of its speed.
             if (barraY < 0f)
             {
@@ -568,9 +568,9 @@ namespace MonstrosDoRio
             linha.positionCount = 8;
             linha.startWidth = 0.012f;
             linha.endWidth = 0.008f;
-            Shader sombra = Shader.Find("Sprites/Default");
-            if (sombra == null) sombra = Shader.Find("Legacy Shaders/Particles/Alpha Blended");
-            if (sombra != null) linha.material = new Material(sombra);
+            Shader sombreador = Shader.Find("Sprites/Default");
+            if (sombreador == null) sombreador = Shader.Find("Legacy Shaders/Particles/Alpha Blended");
+            if (sombreador != null) linha.material = new Material(sombreador);
             linha.startColor = new Color(0.9f, 0.9f, 0.82f);
             linha.endColor = linha.startColor;
 
@@ -638,11 +638,11 @@ namespace MonstrosDoRio
 
             // A boia sobe e desce na agua e afunda com a tencao.
             float subida = Mathf.Sin(Time.time * 3f) * 0.05f;
-            Vector3 bojaPos = boia;
+            Vector3 boiaPos = boia;
             // At tension 0.86 the bobber sits about 0.53 below its resting bob.
-            bojaPos.y += subida - tencao * 0.62f;
+            boiaPos.y += subida - tencao * 0.62f;
 
-            if (boiaVisivel != null) boiaVisivel.transform.position = bojaPos;
+            if (boiaVisivel != null) boiaVisivel.transform.position = boiaPos;
 
             if (peixePulo != null)
             {
@@ -667,7 +667,7 @@ namespace MonstrosDoRio
                 for (int i = 0; i < 8; i++)
                 {
                     float t = i / 7f;
-                    Vector3 ponto = Vector3.Lerp(ponta, bojaPos, t);
+                    Vector3 ponto = Vector3.Lerp(ponta, boiaPos, t);
                     ponto.y -= Mathf.Sin(t * 3.14159f) * arrasto;
                     linha.SetPosition(i, ponto);
                 }
@@ -676,13 +676,13 @@ namespace MonstrosDoRio
             // A vara inclina com a tencao e treme quando bem puxada.
             if (ossoGuardado && ossoVara != null)
             {
-                float fecha = tencao * 38f;
+                float inclinacao = tencao * 38f;
                 float balanco = 0f;
                 if (tencao > 0.5f) balanco = Mathf.Sin(Time.time * 22f) * 6f * tencao;
 
                 // The tilt is applied to the saved rotation each frame, so it doesn't build up. It
                 // reaches 38° at full tension, with up to ±6° of shake above 0.5.
-                ossoVara.localRotation = ossoOriginal * Quaternion.Euler(fecha + balanco, 0f, 0f);
+                ossoVara.localRotation = ossoOriginal * Quaternion.Euler(inclinacao + balanco, 0f, 0f);
             }
         }
 
@@ -812,9 +812,9 @@ namespace MonstrosDoRio
                     if (Existe(reserva[i])) peixes.Add(reserva[i]);
             }
 
-            string[] si = { "NeckTail", "Bloodbag", "Leech" };
-            for (int i = 0; i < si.Length; i++)
-                if (Existe(si[i])) monstros.Add(si[i]);
+            string[] nomesMonstros = { "NeckTail", "Bloodbag", "Leech" };
+            for (int i = 0; i < nomesMonstros.Length; i++)
+                if (Existe(nomesMonstros[i])) monstros.Add(nomesMonstros[i]);
 
             listaPronta = true;
             Logger.LogInfo("Peixes " + peixes.Count + ", monstros " + monstros.Count);
@@ -1024,34 +1024,34 @@ namespace MonstrosDoRio
 
             float altoBarra = 520f * escala;
             float larguraBarra = 46f * escala;
-            float x2 = Screen.width - larguraBarra - 110f * escala;
+            float xPista = Screen.width - larguraBarra - 110f * escala;
             float topo = (Screen.height - altoBarra) * 0.5f;
 
             float larguraProgresso = 18f * escala;
-            Caixa(new Rect(x2 - 16f * escala, topo - 36f * escala, larguraBarra + larguraProgresso + 40f * escala, altoBarra + 78f * escala), new Color(0.08f, 0.12f, 0.1f, 0.55f));
-            Caixa(new Rect(x2 - larguraProgresso - 8f * escala, topo, larguraProgresso, altoBarra), new Color(0.04f, 0.05f, 0.06f, 0.9f));
+            Caixa(new Rect(xPista - 16f * escala, topo - 36f * escala, larguraBarra + larguraProgresso + 40f * escala, altoBarra + 78f * escala), new Color(0.08f, 0.12f, 0.1f, 0.55f));
+            Caixa(new Rect(xPista - larguraProgresso - 8f * escala, topo, larguraProgresso, altoBarra), new Color(0.04f, 0.05f, 0.06f, 0.9f));
 
             Color cor = Color.Lerp(new Color(0.75f, 0.22f, 0.16f), new Color(0.32f, 0.78f, 0.28f), progresso);
             float alturaProgresso = altoBarra * progresso;
-            Caixa(new Rect(x2 - larguraProgresso - 8f * escala, topo + altoBarra - alturaProgresso, larguraProgresso, alturaProgresso), cor);
+            Caixa(new Rect(xPista - larguraProgresso - 8f * escala, topo + altoBarra - alturaProgresso, larguraProgresso, alturaProgresso), cor);
 
-            Caixa(new Rect(x2, topo, larguraBarra, altoBarra), new Color(0.05f, 0.16f, 0.22f, 0.94f));
+            Caixa(new Rect(xPista, topo, larguraBarra, altoBarra), new Color(0.05f, 0.16f, 0.22f, 0.94f));
 
             float alturaBarra = barraH / Pista * altoBarra;
             // Track y grows upward while GUI y grows downward, hence the flip from the bottom of
             // the box.
             float yBarra = topo + altoBarra - barraY / Pista * altoBarra - alturaBarra;
-            Caixa(new Rect(x2 + 3f, yBarra, larguraBarra - 6f, alturaBarra), new Color(0.45f, 0.78f, 0.28f, 0.92f));
-            Caixa(new Rect(x2 + 3f, yBarra, larguraBarra - 6f, 4f * escala), new Color(0.75f, 0.95f, 0.55f, 0.95f));
+            Caixa(new Rect(xPista + 3f, yBarra, larguraBarra - 6f, alturaBarra), new Color(0.45f, 0.78f, 0.28f, 0.92f));
+            Caixa(new Rect(xPista + 3f, yBarra, larguraBarra - 6f, 4f * escala), new Color(0.75f, 0.95f, 0.55f, 0.95f));
 
             float yPeixe = topo + altoBarra - peixeY / Pista * altoBarra;
             float tamanho = 16f * escala;
             // The serpent is picked out by its display text.
             Color corPeixe = nomePremio == "Serpente marinha" ? new Color(0.15f, 0.72f, 0.32f) : new Color(0.95f, 0.55f, 0.16f);
-            Caixa(new Rect(x2 + (larguraBarra - tamanho) * 0.5f, yPeixe - tamanho * 0.5f, tamanho, tamanho), corPeixe);
+            Caixa(new Rect(xPista + (larguraBarra - tamanho) * 0.5f, yPeixe - tamanho * 0.5f, tamanho, tamanho), corPeixe);
 
-            GUI.Label(new Rect(x2 - 80f * escala, topo - 32f * escala, larguraBarra + 120f * escala, 28f * escala), nomePremio, estilo);
-            GUI.Label(new Rect(x2 - 180f * escala, topo + altoBarra + 8f * escala, larguraBarra + 280f * escala, 48f * escala), "Segura o esquerdo para subir. Solta para descer.", estilo);
+            GUI.Label(new Rect(xPista - 80f * escala, topo - 32f * escala, larguraBarra + 120f * escala, 28f * escala), nomePremio, estilo);
+            GUI.Label(new Rect(xPista - 180f * escala, topo + altoBarra + 8f * escala, larguraBarra + 280f * escala, 48f * escala), "Segura o esquerdo para subir. Solta para descer.", estilo);
         }
 
         private void Caixa(Rect r, Color c)
