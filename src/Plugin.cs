@@ -111,8 +111,7 @@ namespace MonstrosDoRio
                 return;
             }
 
-            bool comVara = ComVara(jogador);
-            if (!comVara)
+            if (!ComVara(jogador))
             {
                 viuVara = false;
                 if (fase != Fase.Nada) Encerrar("Guardou a vara.", true);
@@ -727,9 +726,8 @@ namespace MonstrosDoRio
             // Se ja esta na agua, conta daqui mesmo
             if (jogador.InWater())
             {
-                Vector3 aqui = jogador.transform.position;
                 Vector3 superficieAqui;
-                if (Superficie(aqui, out superficieAqui))
+                if (Superficie(jogador.transform.position, out superficieAqui))
                 {
                     ponto = superficieAqui;
                     return true;
