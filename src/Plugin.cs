@@ -667,7 +667,7 @@ namespace MonstrosDoRio
                 {
                     float t = i / 7f;
                     Vector3 ponto = Vector3.Lerp(ponta, boiaPos, t);
-                    ponto.y -= Mathf.Sin(t * 3.14159f) * arrasto;
+                    ponto.y -= Mathf.Sin(t * Mathf.PI) * arrasto;
                     linha.SetPosition(i, ponto);
                 }
             }
