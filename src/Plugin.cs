@@ -625,21 +625,21 @@ namespace MonstrosDoRio
             }
         }
 
-        private void AtualizarCena(Player jogador, float tencao)
+        private void AtualizarCena(Player jogador, float tensao)
         {
-            if (tencao < 0f) tencao = 0f;
-            if (tencao > 1f) tencao = 1f;
+            if (tensao < 0f) tensao = 0f;
+            if (tensao > 1f) tensao = 1f;
 
             // This rebuilds the scene if it was destroyed, so callers must not reach this after
             // Encerrar or LimparCena.
             if (boiaVisivel == null) CriarCena(jogador);
             if (pontaVara == null) AcharVara(jogador);
 
-            // A boia sobe e desce na agua e afunda com a tencao.
+            // A boia sobe e desce na agua e afunda com a tensao.
             float subida = Mathf.Sin(Time.time * 3f) * 0.05f;
             Vector3 boiaPos = boia;
             // At tension 0.86 the bobber sits about 0.53 below its resting bob.
-            boiaPos.y += subida - tencao * 0.62f;
+            boiaPos.y += subida - tensao * 0.62f;
 
             if (boiaVisivel != null) boiaVisivel.transform.position = boiaPos;
 
@@ -650,9 +650,9 @@ namespace MonstrosDoRio
                 // and rests at 0.25 in between.
                 if (arco < 0f) arco = 0f;
                 Vector3 cima = boia;
-                cima.y += 0.25f + arco * (0.35f + tencao * 1.1f);
+                cima.y += 0.25f + arco * (0.35f + tensao * 1.1f);
                 peixePulo.transform.position = cima;
-                peixePulo.transform.rotation = Quaternion.Euler(70f - tencao * 40f, Time.time * 40f, 0f);
+                peixePulo.transform.rotation = Quaternion.Euler(70f - tensao * 40f, Time.time * 40f, 0f);
             }
 
             Vector3 ponta = jogador.transform.position + Vector3.up * 1.4f;
@@ -662,7 +662,7 @@ namespace MonstrosDoRio
             {
                 // Sag is largest mid-line and zero at both ends. At tension 0.32 the middle droops
                 // 0.58.
-                float arrasto = (1f - tencao) * 0.85f;
+                float arrasto = (1f - tensao) * 0.85f;
                 for (int i = 0; i < 8; i++)
                 {
                     float t = i / 7f;
@@ -672,12 +672,12 @@ namespace MonstrosDoRio
                 }
             }
 
-            // A vara inclina com a tencao e treme quando bem puxada.
+            // A vara inclina com a tensao e treme quando bem puxada.
             if (ossoGuardado && ossoVara != null)
             {
-                float inclinacao = tencao * 38f;
+                float inclinacao = tensao * 38f;
                 float balanco = 0f;
-                if (tencao > 0.5f) balanco = Mathf.Sin(Time.time * 22f) * 6f * tencao;
+                if (tensao > 0.5f) balanco = Mathf.Sin(Time.time * 22f) * 6f * tensao;
 
                 // The tilt is applied to the saved rotation each frame, so it doesn't build up. It
                 // reaches 38° at full tension, with up to ±6° of shake above 0.5.
