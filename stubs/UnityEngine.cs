@@ -224,9 +224,9 @@ namespace UnityEngine
         // Every name is taken as one of the engine's own shaders.
         public static Shader Find(string name)
         {
-            Shader sombra = new Shader();
-            sombra.name = name;
-            return sombra;
+            Shader sombreador = new Shader();
+            sombreador.name = name;
+            return sombreador;
         }
     }
 
